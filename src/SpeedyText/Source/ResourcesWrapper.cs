@@ -1,0 +1,20 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Ink;
+using System.Windows.Media.Animation;
+using Microsoft.Phone.Controls;
+using System.IO.IsolatedStorage;
+using Microsoft.Phone.Shell;
+using Microsoft.Phone.Scheduler;
+using Telerik.Windows.Controls;
+using Microsoft.Phone.Tasks;
+
+namespace SpeedyText
+{
+    public class ResourcesWrapper
+    {
+        private static AppResources _wrappedResources = new AppResources();
+        public ResourcesWrapper() { }
+        public AppResources WrappedResources { get { return _wrappedResources; } }
+    }
+}
