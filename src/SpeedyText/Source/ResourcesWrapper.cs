@@ -1,11 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
-using System.Windows.Media.Animation;
 using Microsoft.Phone.Controls;
 using System.IO.IsolatedStorage;
 using Microsoft.Phone.Shell;
-using Microsoft.Phone.Scheduler;
 using Telerik.Windows.Controls;
 using Microsoft.Phone.Tasks;
 

@@ -6,6 +6,7 @@ using System.Windows;
 using System.Resources;
 using System.Reflection;
 
+using Microsoft.Phone.Controls;
 using Microsoft.Phone.Marketplace;
 
 namespace SpeedyText
@@ -42,6 +43,8 @@ namespace SpeedyText
             UnhandledException += new System.EventHandler<ApplicationUnhandledExceptionEventArgs>(App_UnhandledException);
 
             InitializeComponent();
+
+            RootVisual = new PhoneApplicationFrame();
 
             this.messageStorage = new MessageStorage();
             this.messageStorage.LoadData();
