@@ -314,10 +314,7 @@ namespace WindowsPhone
                 }
                 if (e is Button button)
                 {
-                    if (button.IsEnabled)
-                    {
-                        button.RaiseClick();
-                    }
+                    button.RaiseClick();
                     return;
                 }
                 e.RaiseMouseLeftButtonUp();
@@ -389,7 +386,7 @@ namespace WindowsPhone
                 case TextBox box:
                     return box.Name + ": [" + box.Text + "]";
                 case Button button:
-                    return Label(button.Content as string, button.IsEnabled);
+                    return Label(button.Content as string, true);
                 case Image image:
                     return image.Name == null ? null : "(" + image.Name + ")";
                 case ListBox list:

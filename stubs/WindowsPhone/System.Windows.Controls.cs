@@ -127,8 +127,6 @@ namespace System.Windows.Controls
 
     public class Control : FrameworkElement
     {
-        public bool IsEnabled { get; set; } = true;
-
         public bool Focus()
         {
             return true;

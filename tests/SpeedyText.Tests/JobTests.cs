@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
@@ -80,13 +81,20 @@ namespace SpeedyText.Tests
         [Fact]
         public void Launch_ListsSavedMessagesSortedByTitle()
         {
-            Launch(Message(1, "Zoo", "At the zoo", "Ann", "555"), Message(2, "Home", "On my way", "Ann", "555"));
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+            using (Stream stream = store.CreateFile("Messages.xml"))
+            {
+                new XElement("Messages", Message(1, "Zoo", "At the zoo", "Ann", "555").ToXElement(), Message(2, "Home", "On my way", "Ann", "555").ToXElement()).Save(stream);
+            }
+            StringWriter output = new StringWriter();
+            Console.SetIn(new StringReader("tap about\nquit\n"));
+            Console.SetOut(output);
 
-            string screen = phone.Screen();
-            Assert.Contains("SPEEDYTEXT\n<messages> (open)\n<help>\n<about>\nmessagesListBox:\n  1. Home | On my way | (SendButton)\n  2. Zoo | At the zoo", screen);
-            Assert.DoesNotContain("Welcome", screen);
-            phone.Tap("about");
-            Assert.Matches(@"version\n\d+\.\d+\.\d+\.\d+\n.*\n\[buy now\]", phone.Screen());
+            Phone.Program.Main(new string[0]);
+            string screens = output.ToString();
+            Assert.Contains("SPEEDYTEXT\n<messages> (open)\n<help>\n<about>\nmessagesListBox:\n  1. Home | On my way | (SendButton)\n  2. Zoo | At the zoo", screens);
+            Assert.DoesNotContain("Welcome", screens);
+            Assert.Matches(@"<about> \(open\)\nSpeedyText\nversion\n\d+\.\d+\.\d+\.\d+\n.*\n\[buy now\]", screens);
         }
 
         [Fact]
