@@ -2,6 +2,7 @@
 // resuming and pinned tiles, raises the app's lifetime events as the phone does, and shows each screen as text.
 // The phone program and the tests drive the app through it.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO.IsolatedStorage;
 using System.Linq;
@@ -145,8 +146,7 @@ namespace WindowsPhone
             }
             else
             {
-                PhoneApplicationService.Current.RaiseClosing();
-                IsolatedStorageSettings.ApplicationSettings.Save();
+                Quit();
                 showing = Showing.Closed;
             }
             Run();
@@ -231,8 +231,8 @@ namespace WindowsPhone
             IApplicationBar bar = Page.ApplicationBar;
             if (bar != null && bar.IsVisible)
             {
-                screen.Append("app bar: " + string.Join(" ", bar.Buttons.Cast<ApplicationBarMenuItem>().Select(b => Label(b.Text, b.IsEnabled))));
-                screen.AppendLine(bar.MenuItems.Count == 0 ? "" : " | menu: " + string.Join(" ", bar.MenuItems.Cast<ApplicationBarMenuItem>().Select(b => Label(b.Text, b.IsEnabled))));
+                Func<IList, string> labels = items => string.Join(" ", items.Cast<ApplicationBarMenuItem>().Select(b => Label(b.Text, b.IsEnabled)));
+                screen.AppendLine("app bar: " + labels(bar.Buttons) + (bar.MenuItems.Count == 0 ? "" : " | menu: " + labels(bar.MenuItems)));
             }
             RadMessageBox.Box box = RadMessageBox.Open;
             if (box != null)
