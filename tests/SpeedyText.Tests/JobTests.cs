@@ -1,4 +1,5 @@
 using System;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
@@ -388,13 +389,15 @@ namespace SpeedyText.Tests
         public void MessageStorage_SortsByTitleAndAgainWhenATitleChanges()
         {
             MessageStorage storage = new MessageStorage();
-            storage.MessageItems.Add(Message(1, "Zoo", "At the zoo"));
-            storage.MessageItems.Add(Message(2, "Bus", "On the bus"));
-            storage.MessageItems.Add(Message(3, "Home", "On my way"));
-            Assert.Equal(new[] { "Bus", "Home", "Zoo" }, storage.MessageItems.Select(m => m.Title));
+            ObservableCollection<MessageItem> items = storage.MessageItems;
+            items.Add(Message(1, "Zoo", "At the zoo"));
+            items.Add(Message(2, "Bus", "On the bus"));
+            items.Add(Message(3, "Home", "On my way"));
+            Assert.Equal(new[] { "Bus", "Home", "Zoo" }, items.Select(m => m.Title));
 
-            storage.MessageItems[0].Title = "Walk";
-            Assert.Equal(new[] { "Home", "Walk", "Zoo" }, storage.MessageItems.Select(m => m.Title));
+            items[0].Title = "Walk";
+            Assert.Equal(new[] { "Home", "Walk", "Zoo" }, items.Select(m => m.Title));
+            Assert.Same(items, storage.MessageItems);
         }
 
         [Fact]

@@ -95,10 +95,12 @@ namespace SpeedyText
                 }
             }
 
-            sortedItems.CollectionChanged += new NotifyCollectionChangedEventHandler(MessageItems_CollectionChanged);
-
             messageItems.CollectionChanged -= new NotifyCollectionChangedEventHandler(MessageItems_CollectionChanged);
-            messageItems = sortedItems;
+            for (int i = 0; i < sortedItems.Count; ++i)
+            {
+                messageItems.Move(messageItems.IndexOf(sortedItems[i]), i);
+            }
+            messageItems.CollectionChanged += new NotifyCollectionChangedEventHandler(MessageItems_CollectionChanged);
         }
 
         public void LoadData()
