@@ -23,7 +23,7 @@ namespace SpeedyText
         // Options variables
         private string appTitle = string.Empty;
         private IsolatedStorageSettings settings = IsolatedStorageSettings.ApplicationSettings;
-        private string HAS_USER_GRANTED_ACCESSS = "hasUserGrantedAccess";
+        private string HAS_USER_GRANTED_ACCESS = "hasUserGrantedAccess";
         private LicenseInformation licenseInfo = new LicenseInformation();
 
         // Variables
@@ -63,7 +63,7 @@ namespace SpeedyText
             get { return this.hasUserGrantedAccess; }
             set
             {
-                settings[HAS_USER_GRANTED_ACCESSS] = value.ToString();
+                settings[HAS_USER_GRANTED_ACCESS] = value.ToString();
                 this.hasUserGrantedAccess = value;
             }
         }
@@ -159,9 +159,9 @@ namespace SpeedyText
 
         private void CheckUserGrantedAccess()
         {
-            if (settings.Contains(HAS_USER_GRANTED_ACCESSS))
+            if (settings.Contains(HAS_USER_GRANTED_ACCESS))
             {
-                string result = this.settings[HAS_USER_GRANTED_ACCESSS].ToString();
+                string result = this.settings[HAS_USER_GRANTED_ACCESS].ToString();
                 if (result != null && result == "True")
                 {
                     HasUserGrantedAccess = true;

@@ -105,9 +105,9 @@ namespace SpeedyText
             app.MessageStorage.SaveData();
         }
 
-        public void RemoveMessage(MessageItem messageIem)
+        public void RemoveMessage(MessageItem messageItem)
         {
-            app.MessageStorage.MessageItems.Remove(messageIem);
+            app.MessageStorage.MessageItems.Remove(messageItem);
             app.MessageStorage.SaveData();
         }
 

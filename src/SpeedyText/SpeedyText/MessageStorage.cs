@@ -118,12 +118,12 @@ namespace SpeedyText
             XDocument savedDoc = XDocument.Load(myStream);
             myStream.Close();
 
-            foreach (XElement contactElement in savedDoc.Root.Descendants())
+            foreach (XElement messageElement in savedDoc.Root.Descendants())
             {
-                MessageItem contact = MessageItem.FromXElement(contactElement);
-                if (contact != null)
+                MessageItem messageItem = MessageItem.FromXElement(messageElement);
+                if (messageItem != null)
                 {
-                    this.messageItems.Add(contact);
+                    this.messageItems.Add(messageItem);
                 }
             }
         }
