@@ -182,8 +182,7 @@ namespace SpeedyText
             block.Text = text;
             if (block.ActualWidth > block.Width)
             {
-                string truncatedText = block.Text;
-                for (int i = truncatedText.Length; i > 0; --i)
+                for (int i = text.Length; i > 0; --i)
                 {
                     string newText = text.Substring(0, i) + "...";
                     block.Text = newText;
@@ -204,8 +203,7 @@ namespace SpeedyText
             block.Text = text;
             if (block.ActualWidth > block.Width || block.ActualHeight > block.Height)
             {
-                string truncatedText = block.Text;
-                for (int i = truncatedText.Length; i > 0; --i)
+                for (int i = text.Length; i > 0; --i)
                 {
                     string newText = text.Substring(0, i) + "...";
                     block.Text = newText;
