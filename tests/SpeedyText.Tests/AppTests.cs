@@ -15,13 +15,13 @@ using Xunit;
 namespace SpeedyText.Tests
 {
     // Each test starts SpeedyText on the stand-in phone with an empty isolated store and drives it as a user does
-    public class JobTests
+    public class AppTests
     {
         private const string ImageFile = "Shared/ShellContent/SpeedyText1.jpg";
 
         private Device phone;
 
-        public JobTests()
+        public AppTests()
         {
             using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
             {
@@ -369,7 +369,7 @@ namespace SpeedyText.Tests
             Assert.True(((App)Application.Current).AdPopupOpen);
         }
 
-        // The rules that the jobs rest on
+        // The rules of MessageStorage and MessageItem
 
         [Fact]
         public void MessageStorage_GivesTheNextIdAfterTheHighestAndKeepsIdsOnReload()
