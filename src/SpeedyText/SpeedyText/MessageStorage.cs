@@ -98,7 +98,11 @@ namespace SpeedyText
             messageItems.CollectionChanged -= new NotifyCollectionChangedEventHandler(MessageItems_CollectionChanged);
             for (int i = 0; i < sortedItems.Count; ++i)
             {
-                messageItems.Move(messageItems.IndexOf(sortedItems[i]), i);
+                int index = messageItems.IndexOf(sortedItems[i]);
+                if (index != i)
+                {
+                    messageItems.Move(index, i);
+                }
             }
             messageItems.CollectionChanged += new NotifyCollectionChangedEventHandler(MessageItems_CollectionChanged);
         }
